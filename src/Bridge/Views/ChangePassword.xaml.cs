@@ -1,0 +1,16 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace Bridge.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class ChangePassword : ContentPage
+    {
+        public ChangePassword()
+        {
+            // Loads the XAML; Prism's ViewModelLocator supplies the Reg and ChangePassCmd
+            // bindings.
+            InitializeComponent();
+        }
+    }
+}

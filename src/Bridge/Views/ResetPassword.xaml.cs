@@ -1,0 +1,13 @@
+using Xamarin.Forms;
+
+namespace Bridge.Views
+{
+	public partial class ResetPassword : ContentPage
+	{
+		public ResetPassword ()
+		{
+			// Loads the XAML; Prism attaches the view model during this call.
+			InitializeComponent ();
+		}
+	}
+}
