@@ -16,8 +16,8 @@ public static class Program
             // Setting checks run in this order, so only the first missing value is reported; any
             // one missing gives exit code 1 before a server is built.
             var cfg = BridgeConfig.Parse(args);
-            if (string.IsNullOrEmpty(cfg.ClientId)) { Console.Error.WriteLine("Error: GENTIX_CLIENT_ID required"); return 1; }
-            if (string.IsNullOrEmpty(cfg.Token)) { Console.Error.WriteLine("Error: GENTIX_TOKEN required"); return 1; }
+            if (string.IsNullOrEmpty(cfg.ClientId)) { Console.Error.WriteLine("Error: PELTATEC_CLIENT_ID required"); return 1; }
+            if (string.IsNullOrEmpty(cfg.Token)) { Console.Error.WriteLine("Error: PELTATEC_TOKEN required"); return 1; }
             if (string.IsNullOrEmpty(cfg.ProjectPath)) { Console.Error.WriteLine("Error: PROJECT_PATH required"); return 1; }
 
             using var server = new BridgeServer(cfg);
