@@ -4,7 +4,6 @@ using Bridge.Services;
 using Prism.Commands;
 using Prism.Navigation;
 using ZXing.Mobile;
-using ZXing.Net.Mobile.Forms;
 using System;
 using System.Collections.Generic;
 using ZXing;

@@ -8,8 +8,8 @@ namespace Bridge.Views
     {
         public ChangePassword()
         {
-            // Loads the XAML; Prism's ViewModelLocator supplies the Reg and ChangePassCmd
-            // bindings.
+            // Loads the XAML; Prism's ViewModelLocator supplies the CurrentPassword, NewPassword,
+            // ConfirmPassword and ChangePassCmd bindings.
             InitializeComponent();
         }
     }

@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace Bridge.Custom
+{
+    /// <summary>
+    /// A Button that the platform renderer draws translucent.
+    /// </summary>
+    public class GlassButton : Button
+    {
+    }
+}

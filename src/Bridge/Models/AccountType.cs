@@ -1,0 +1,8 @@
+namespace Bridge.Models
+{
+    public enum AccountType
+    {
+        Promoters,
+        Pharmacist
+    }
+}

@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+
+namespace Bridge.Views
+{
+    public partial class NotConnected : ContentPage
+    {
+        public NotConnected()
+        {
+            InitializeComponent();
+        }
+    }
+}
