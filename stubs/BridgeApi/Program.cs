@@ -84,10 +84,11 @@ IResult AddProfile(JsonObject profile, string kind)
 app.MapPost("/api/Promoters/AddPromoters", (JsonObject profile) => AddProfile(profile, "promoter"));
 app.MapPost("/api/Pharmacist/AddPharmacist", (JsonObject profile) => AddProfile(profile, "pharmacist"));
 
-IResult GetProfile(HttpRequest request, string username, string kind) => Authorized(request, user =>
-    store.Accounts.TryGetValue(username ?? "", out var account) && account.Kind == kind ? Results.Json(account.Profile) : Results.NotFound());
-app.MapPost("/api/Promoters/GetPromoters", (HttpRequest request, string username) => GetProfile(request, username, "promoter"));
-app.MapPost("/api/Pharmacist/GetPharmacist", (HttpRequest request, string username) => GetProfile(request, username, "pharmacist"));
+// A value of the named user's account, when that account is of the given kind.
+IResult OfUser(HttpRequest request, string username, string kind, Func<Account, object> value) => Authorized(request, user =>
+    store.Accounts.TryGetValue(username ?? "", out var account) && account.Kind == kind ? Results.Json(value(account)) : Results.NotFound());
+app.MapPost("/api/Promoters/GetPromoters", (HttpRequest request, string username) => OfUser(request, username, "promoter", a => a.Profile));
+app.MapPost("/api/Pharmacist/GetPharmacist", (HttpRequest request, string username) => OfUser(request, username, "pharmacist", a => a.Profile));
 
 // A user updates their own profile; the id, the account and the approval stay the service's.
 IResult UpdateProfile(HttpRequest request, JsonObject profile, string kind) => Authorized(request, user =>
@@ -150,10 +151,8 @@ app.MapGet("/api/Drugs/GetAllDrugs", (HttpRequest request, string name, string i
     Results.Json(store.Drugs.Where(d => (string.IsNullOrEmpty(id) || Text(d, "DistributorID") == id)
         && (string.IsNullOrEmpty(name) || Text(d, "Name").Contains(name, StringComparison.OrdinalIgnoreCase))).ToList())));
 
-app.MapPost("/api/Promoters/GetAmount", (HttpRequest request, string username) => Authorized(request, user =>
-    store.Accounts.TryGetValue(username ?? "", out var account) && account.Kind == "promoter" ? Results.Json(Money(account.Balance)) : Results.NotFound()));
-app.MapPost("/api/Pharmacist/GetAmount", (HttpRequest request, string username) => Authorized(request, user =>
-    store.Accounts.TryGetValue(username ?? "", out var account) && account.Kind == "pharmacist" ? Results.Json(Money(account.Balance)) : Results.NotFound()));
+app.MapPost("/api/Promoters/GetAmount", (HttpRequest request, string username) => OfUser(request, username, "promoter", a => Money(a.Balance)));
+app.MapPost("/api/Pharmacist/GetAmount", (HttpRequest request, string username) => OfUser(request, username, "pharmacist", a => Money(a.Balance)));
 
 IResult Report(HttpRequest request, string startdate, string enddate, string kind) => Authorized(request, user =>
 {

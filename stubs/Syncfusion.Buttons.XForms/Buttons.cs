@@ -16,7 +16,10 @@ namespace Syncfusion.XForms.Buttons
         public static readonly BindableProperty IsCheckedProperty = BindableProperty.Create(nameof(IsChecked), typeof(bool?), typeof(SfCheckBox), false,
             BindingMode.TwoWay, propertyChanged: (b, o, n) => ((SfCheckBox)b).StateChanged?.Invoke(b, new StateChangedEventArgs { IsChecked = (bool?)n }));
 
-        public SfCheckBox() => Clicked += (s, e) => IsChecked = !(IsChecked ?? false);
+        public SfCheckBox() => Clicked += (s, e) => IsChecked = StateAfterClick;
+
+        /// <summary>A check box toggles.</summary>
+        protected virtual bool? StateAfterClick => !(IsChecked ?? false);
 
         public bool? IsChecked
         {
@@ -29,7 +32,8 @@ namespace Syncfusion.XForms.Buttons
 
     public class SfRadioButton : SfCheckBox
     {
-        public SfRadioButton() => Clicked += (s, e) => IsChecked = true;
+        /// <summary>A radio button is only checked by a click; the group unchecks the others.</summary>
+        protected override bool? StateAfterClick => true;
     }
 
     public class SfRadioGroup : StackLayout

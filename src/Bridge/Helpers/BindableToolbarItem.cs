@@ -21,13 +21,14 @@ namespace Bridge.Helpers
         protected override void OnParentSet()
         {
             base.OnParentSet();
-            if (Parent is Page page)
+            // Hiding and showing the item sets its parent again: the page is taken once.
+            if (Parent is Page page && page != _page)
             {
                 _page = page;
                 // The item is not the page's child while hidden, so it follows the page's context.
                 _page.BindingContextChanged += (s, e) => BindingContext = _page.BindingContext;
-                UpdateVisibility();
             }
+            UpdateVisibility();
         }
 
         void UpdateVisibility()
