@@ -90,6 +90,8 @@ public class EditorTests
         await h.Relay.Send(Harness.Op("r1", "READ_SCRIPT", "{\"scriptPath\":\"Assets/A.cs\"}"));
         var read = Harness.Payload(await h.Relay.Result());
         Assert.Equal("one\ntwo\n", read["content"]!.GetValue<string>());
+        await h.Relay.Send(Harness.Op("r2", "READ_SCRIPT", "{\"fileName\":\"Nowhere.cs\"}"));
+        Assert.Equal("Script file not found: Nowhere.cs", Harness.Payload(await h.Relay.Result())["error"]!.GetValue<string>());
 
         await h.Relay.Send(Harness.Op("h1", "PLAY"));
         await h.Relay.Send(Harness.Op("h2", "STOP"));
@@ -127,6 +129,7 @@ public class EditorTests
         var single = await h.Relay.Result();
         Assert.True(single["metadata"]!["success"]!.GetValue<bool>());
         Assert.Equal(2, Harness.Payload(single)["line"]!.GetValue<int>());
+        Assert.Equal("[{\"Idx\":0,\"Line\":2,\"Count\":1}]", Harness.Payload(single)["results"]!.ToJsonString());
         Assert.Equal("int x = 1;\nint y = 5;\n", h.Read("Assets/C.cs"));
         var nudge = await Ws.Next(editor.Messages);
         Assert.Equal(("FORCE_REFRESH_ASSETS", "bridge_refresh_u1"), (nudge["operationType"]!.GetValue<string>(), nudge["operationId"]!.GetValue<string>()));
@@ -135,6 +138,8 @@ public class EditorTests
             "{\"files\":[{\"scriptPath\":\"Assets/C.cs\",\"edits\":[{\"oldText\":\"x = 1\",\"newText\":\"x = 0\"}]},{\"fileName\":\"D.cs\",\"oldText\":\"3\",\"newText\":\"4\"}]}"));
         var batch = Harness.Payload(await h.Relay.Result());
         Assert.Equal(2, batch["files"]!.GetValue<int>());
+        Assert.Equal("[{\"Path\":\"Assets/C.cs\",\"Edits\":1,\"Replaced\":1,\"Results\":[{\"Idx\":0,\"Line\":1,\"Count\":1}]},"
+            + "{\"Path\":\"Assets/D.cs\",\"Edits\":1,\"Replaced\":1,\"Results\":[{\"Idx\":0,\"Line\":1,\"Count\":1}]}]", batch["results"]!.ToJsonString());
         Assert.Equal(("int x = 0;\nint y = 5;\n", "int z = 4;\n"), (h.Read("Assets/C.cs"), h.Read("Assets/D.cs")));
     }
 }

@@ -418,7 +418,7 @@ namespace DalteDex.Bridge
             string? fsPath = ResolveScriptTarget(scriptPath, fileName);
             if (fsPath == null)
             {
-                SendResult(id!, false, new { success = false, error = "Script file not found: " + (scriptPath ?? fileName) });
+                SendResult(id!, false, new { success = false, error = "Script file not found: " + (string.IsNullOrEmpty(scriptPath) ? fileName : scriptPath) });
                 return;
             }
             if (!IsUnderProjectRoot(fsPath))
@@ -564,7 +564,7 @@ namespace DalteDex.Bridge
             foreach (var (label, scriptPath, fileName, edits) in items)
             {
                 string? target = ResolveScriptTarget(scriptPath, fileName);
-                if (target == null) { fail($"{label}: file not found ({scriptPath ?? fileName})"); return; }
+                if (target == null) { fail($"{label}: file not found ({(string.IsNullOrEmpty(scriptPath) ? fileName : scriptPath)})"); return; }
                 string full = Path.GetFullPath(target);
                 // sandbox: never write outside the project (defends against a compromised server)
                 if (!full.StartsWith(fullRoot + Path.DirectorySeparatorChar))
@@ -626,8 +626,10 @@ namespace DalteDex.Bridge
                 ["note"] = "Written to disk by bridge. Unity picks it up via auto-refresh (or on reconnect).",
             };
             // The single-file reply reports the line of the first edit's first match.
-            if (single) { result["file"] = written[0].Path; result["line"] = written[0].Results[0].Line; result["results"] = written[0].Results; }
-            else { result["files"] = written.Count; result["results"] = written; }
+            // Named tuples serialize as {}, so each entry goes out as an object with the same names.
+            static object Edits(List<(int Idx, int Line, int Count)> rs) => rs.Select(r => new { r.Idx, r.Line, r.Count }).ToList();
+            if (single) { result["file"] = written[0].Path; result["line"] = written[0].Results[0].Line; result["results"] = Edits(written[0].Results); }
+            else { result["files"] = written.Count; result["results"] = written.Select(w => new { w.Path, w.Edits, w.Replaced, Results = Edits(w.Results) }).ToList(); }
             SendResult(id!, true, result);
             Log($"script_update OK: {written.Count} file(s), {totalReplaced} replacement(s)");
         }
