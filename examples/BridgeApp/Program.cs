@@ -5,20 +5,10 @@ using System;
 using System.Threading;
 using Bridge;
 using Bridge.Helpers;
-using Xamarin.Forms;
 
 FormsHost.Host.Init();
 if (args.Length > 0) Globals.BASE_URL = args[0].TrimEnd('/');
 var app = new App();
 
-Page shown = null;
-while (true)
-{
-    var top = app.MainPage == null ? null : FormsHost.Host.TopPage(app.MainPage);
-    if (top != shown)
-    {
-        shown = top;
-        Console.WriteLine($"[page] {top?.GetType().Name}");
-    }
-    Thread.Sleep(200);
-}
+FormsHost.Host.Show(app, page => Console.WriteLine($"[page] {page?.GetType().Name}"));
+Thread.Sleep(Timeout.Infinite);

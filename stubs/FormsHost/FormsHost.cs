@@ -3,7 +3,9 @@
 // so that an app's pages run in a plain process. There is no screen: nothing is drawn, and the
 // "main thread" is whichever thread asks.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -24,15 +26,35 @@ namespace FormsHost
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
         }
 
-        /// <summary>The page the user sees: the current page of navigation and tabbed pages, inward.</summary>
-        public static Page TopPage(Page page)
+        /// <summary>The platform's part in showing pages: from now on, whenever the page on top
+        /// changes (the MainPage is set, a NavigationPage pushes or pops, a tab is selected), the
+        /// page it leaves gets Disappearing and the one that comes on top Appearing, as on the phone;
+        /// shown is told each page that comes on top.</summary>
+        public static void Show(Application app, Action<Page> shown = null)
         {
-            while (true)
+            var path = new List<Page>();
+            var watched = new HashSet<Page>();
+            void Update()
             {
-                if (page is NavigationPage nav && nav.CurrentPage != null) page = nav.CurrentPage;
-                else if (page is TabbedPage tabs && tabs.CurrentPage != null) page = tabs.CurrentPage;
-                else return page;
+                lock (watched)
+                {
+                    var now = new List<Page>();
+                    for (var page = app.MainPage; page != null; page = (page as IPageContainer<Page>)?.CurrentPage) now.Add(page);
+                    if (now.LastOrDefault() == path.LastOrDefault()) return;
+                    // The first page that differs stands for its own current pages too.
+                    int same = 0;
+                    while (same < path.Count && same < now.Count && path[same] == now[same]) same++;
+                    var left = same < path.Count ? path[same] : null;
+                    path = now;
+                    foreach (var container in now.Where(p => p is IPageContainer<Page> && watched.Add(p)))
+                        container.PropertyChanged += (s, e) => { if (e.PropertyName == "CurrentPage") Update(); };
+                    left?.SendDisappearing();
+                    shown?.Invoke(now.LastOrDefault());
+                    if (same < now.Count) now[same].SendAppearing();
+                }
             }
+            app.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(Application.MainPage)) Update(); };
+            Update();
         }
     }
 

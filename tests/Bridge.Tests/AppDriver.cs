@@ -57,11 +57,12 @@ sealed class AppDriver : IDisposable
         FormsHost.Host.Init();
         Globals.BASE_URL = d.Url;
         d.App = new App();
+        FormsHost.Host.Show(d.App, page => d.Top = page);
         await d.Shown<Views.Login>();
         return d;
     }
 
-    public Page Top => FormsHost.Host.TopPage(App.MainPage);
+    public Page Top { get; private set; } = null!;
 
     public static async Task Until(Func<bool> condition, string what, int ms = 15000)
     {

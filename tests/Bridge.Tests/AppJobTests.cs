@@ -161,16 +161,19 @@ public class AppJobTests
         AppDriver.Tap(page.FindByName<TextCell>("DosageForm"));
         await app.Printed_("[alert] Notes: Pain and fever\n1-2 tablets every 6 hours\nB\nCompatible\nWarfarin\nLiver damage in overdose\n500 mg\nTablet");
 
-        var err = new StringWriter();
-        var old = Console.Error;
-        Console.SetError(TextWriter.Synchronized(err));
-        try
-        {
-            page.ToolbarItems[0].Command.Execute(null);
-            // The code is made; the phone's share sheet is the host's, absent here.
-            await AppDriver.Until(() => err.ToString().Contains("NotImplementedInReferenceAssembly"), "the share call");
-        }
-        finally { Console.SetError(old); }
+        page.ToolbarItems[0].Command.Execute(null);
+        await app.Printed_("[share] " + app.Url + "/");
+        string code = app.Printed.Split('\n').First(l => l.StartsWith("[share] ")).Substring(("[share] " + app.Url + "/").Length).Trim();
+        Assert.Contains("\"1\"", await app.Call("store@example.com", "Store#2024", HttpMethod.Get, $"/api/Code/SendCodePromoters?code={code}&email=store%40example.com&CodeFromPharmacist=P10-0001"));
+        AppDriver.Tap(page.FindByName<TextCell>("URL"));
+        await app.Printed_("[browser] https://example.com/panadol");
+
+        // Another tab and back: the DrugView appears again and its tab goes back to its root.
+        var tabs = (TabbedPage)app.App.MainPage;
+        tabs.CurrentPage = tabs.Children[1];
+        await app.Shown<PromoterInfo>();
+        tabs.CurrentPage = tabs.Children[0];
+        await app.Shown<Distributors>();
     }
 
     [Fact]
