@@ -103,11 +103,11 @@ sealed class Editor : IDisposable
     public ClientWebSocket Socket { get; } = new();
     public Channel<string> Messages { get; } = Channel.CreateUnbounded<string>();
 
-    public static async Task<Editor> Connect(int port)
+    public static async Task<Editor> Connect(int port, bool reads = true)
     {
         var e = new Editor();
-        await e.Socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}"), CancellationToken.None);
-        _ = Ws.Pump(e.Socket, e.Messages.Writer);
+        await e.Socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}"), new CancellationTokenSource(5000).Token);
+        if (reads) _ = Ws.Pump(e.Socket, e.Messages.Writer);
         await Task.Delay(200);
         return e;
     }
@@ -127,18 +127,18 @@ sealed class Harness : IDisposable
     public BridgeServer Server { get; }
     public Task Run { get; }
 
-    public Harness(string mode = "proxy", int parentPid = 0)
+    public Harness(string mode = "proxy", int parentPid = 0, string projectSuffix = "")
     {
         Directory.CreateDirectory(Path.Combine(Project, "Assets"));
         Config = BridgeConfig.Parse([$"--server=ws://127.0.0.1:{Relay.Port}", "--client-id=c1", "--token=t1",
-            $"--project={Project}", $"--port={Ws.FreePort()}", $"--mode={mode}", $"--parent-pid={parentPid}"]);
+            $"--project={Project}{projectSuffix}", $"--port={Ws.FreePort()}", $"--mode={mode}", $"--parent-pid={parentPid}"]);
         Server = new BridgeServer(Config);
         Run = Server.RunAsync();
     }
 
-    public static async Task<Harness> Connected(string mode = "proxy")
+    public static async Task<Harness> Connected(string mode = "proxy", string projectSuffix = "")
     {
-        var h = new Harness(mode);
+        var h = new Harness(mode, projectSuffix: projectSuffix);
         await h.Relay.Connections.Reader.ReadAsync(new CancellationTokenSource(5000).Token);
         await Ws.Next(h.Relay.Messages, skipType: null); // the connect ping
         await Task.Delay(200);                           // the local listener is up

@@ -69,7 +69,19 @@ public class EditorTests
     public async Task B3_OpsGoToTheEditorAndResultsBack_NewerEditorReplacesOlder()
     {
         using var h = await Harness.Connected();
+        using var unread = await Editor.Connect(h.Config.LocalPort, reads: false);
         using var first = await Editor.Connect(h.Config.LocalPort);
+        // A failed handshake and a web page's socket leave the listener serving.
+        using (var bad = new System.Net.Sockets.TcpClient("127.0.0.1", h.Config.LocalPort))
+        {
+            var stream = bad.GetStream();
+            stream.Write(System.Text.Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: 127.0.0.1\r\nConnection: Upgrade\r\nUpgrade: websocket\r\n\r\n"));
+            stream.ReadTimeout = 5000;
+            Assert.Equal("HTTP/1.1 400 Bad Request", new StreamReader(stream).ReadLine());
+        }
+        using var page = new System.Net.WebSockets.ClientWebSocket();
+        page.Options.SetRequestHeader("Origin", "http://page.example");
+        await Assert.ThrowsAnyAsync<System.Net.WebSockets.WebSocketException>(() => page.ConnectAsync(new Uri($"ws://127.0.0.1:{h.Config.LocalPort}"), new CancellationTokenSource(5000).Token));
         using var editor = await Editor.Connect(h.Config.LocalPort);
         await Task.Delay(200);
         Assert.NotEqual(System.Net.WebSockets.WebSocketState.Open, first.Socket.State);
@@ -96,11 +108,12 @@ public class EditorTests
         await h.Relay.Send(Harness.Op("h1", "PLAY"));
         await h.Relay.Send(Harness.Op("h2", "STOP"));
         await h.Relay.Send(Harness.Op("h3", "GET_SCENE"));
+        await h.Relay.Send(Harness.Op("h4", "GREP_SCRIPTS", "{\"pattern\":\"one\"}"));
         await Task.Delay(300);
         using var editor = await Editor.Connect(h.Config.LocalPort);
         var ids = new List<string>();
-        for (int i = 0; i < 3; i++) ids.Add((await Ws.Next(editor.Messages))["operationId"]!.GetValue<string>());
-        Assert.Equal(["h1", "h2", "h3"], ids);
+        for (int i = 0; i < 4; i++) ids.Add((await Ws.Next(editor.Messages))["operationId"]!.GetValue<string>());
+        Assert.Equal(["h1", "h2", "h3", "h4"], ids);
     }
 
     [Fact]
@@ -141,5 +154,11 @@ public class EditorTests
         Assert.Equal("[{\"Path\":\"Assets/C.cs\",\"Edits\":1,\"Replaced\":1,\"Results\":[{\"Idx\":0,\"Line\":1,\"Count\":1}]},"
             + "{\"Path\":\"Assets/D.cs\",\"Edits\":1,\"Replaced\":1,\"Results\":[{\"Idx\":0,\"Line\":1,\"Count\":1}]}]", batch["results"]!.ToJsonString());
         Assert.Equal(("int x = 0;\nint y = 5;\n", "int z = 4;\n"), (h.Read("Assets/C.cs"), h.Read("Assets/D.cs")));
+
+        using var trailing = await Harness.Connected(projectSuffix: "/");
+        trailing.Write("Assets/T.cs", "t = 1");
+        await trailing.Relay.Send(Harness.Op("u3", "SCRIPT_UPDATE", "{\"scriptPath\":\"Assets/T.cs\",\"oldText\":\"1\",\"newText\":\"2\"}"));
+        Assert.True((await trailing.Relay.Result())["metadata"]!["success"]!.GetValue<bool>());
+        Assert.Equal("t = 2", trailing.Read("Assets/T.cs"));
     }
 }

@@ -16,13 +16,12 @@ namespace DalteDex.Bridge
 {
     public sealed class BridgeServer : IDisposable
     {
-        // File ops the bridge can serve from disk when Unity is offline or slow.
-        // Everything else (mutations, scene, play mode, console, info, screenshots) is Unity's.
+        // File ops the bridge can serve from disk when Unity is offline or slow: single-file reads.
+        // Everything else (searches, listings, analysis, mutations, scene, play mode, console, info,
+        // screenshots) is Unity's.
         private static readonly HashSet<string> FsTools = new(StringComparer.OrdinalIgnoreCase)
         {
-            "READ_SCRIPT", "READ_SCRIPT_RANGE", "GREP_SCRIPTS", "LIST_SCRIPT_FILES",
-            "ANALYZE_SCRIPT", "SEARCH_CODE", "SEARCH",
-            "LIST_ASSETS", "GET_ASSET_FILE_INFO", "SEARCH_PREFABS_BY_COMPONENT"
+            "READ_SCRIPT", "READ_SCRIPT_RANGE"
         };
 
         // The bridge performs these natively (writes straight to disk) — works offline, no recompile needed.
@@ -40,6 +39,10 @@ namespace DalteDex.Bridge
         private readonly ConcurrentQueue<string> _heldOps = new();
         // Per-operation fallback timers: if Unity doesn't answer a file op within 2.5s, the bridge reads from disk.
         private readonly ConcurrentDictionary<string, CancellationTokenSource> _pendingFallback = new();
+        // Ops already answered from disk: Unity's late result for them is not sent on.
+        private readonly ConcurrentDictionary<string, byte> _servedFromDisk = new();
+        // A WebSocket takes one send at a time, so each socket's sends queue here.
+        private readonly SemaphoreSlim _serverSend = new(1, 1), _unitySend = new(1, 1);
 
         private readonly CancellationTokenSource _shutdownCts = new();
         private CancellationTokenSource _heartbeatCts = new();
@@ -164,16 +167,26 @@ namespace DalteDex.Bridge
                         ctx.Response.Close();
                         continue;
                     }
-                    var wsCtx = await ctx.AcceptWebSocketAsync(null);
+                    // Browsers send an Origin with every WebSocket handshake and Unity sends none,
+                    // so a web page cannot take Unity's place.
+                    if (ctx.Request.Headers["Origin"] != null)
+                    {
+                        ctx.Response.StatusCode = 403;
+                        ctx.Response.Close();
+                        continue;
+                    }
+                    HttpListenerWebSocketContext wsCtx;
+                    try { wsCtx = await ctx.AcceptWebSocketAsync(null); }
+                    catch (Exception ex) { Log($"local handshake failed: {ex.Message}"); ctx.Response.StatusCode = 400; ctx.Response.Abort(); continue; }
                     var unityWs = wsCtx.WebSocket;
                     lock (_unityLock)
                     {
                         // Only one Unity socket is active. A newer connection closes the older
-                        // one, and the old handler's finally then leaves _unityWs alone because it
-                        // no longer matches.
+                        // one without waiting (an unanswered close aborts it after 1s), and the old
+                        // handler's finally then leaves _unityWs alone because it no longer matches.
                         if (_unityWs is { State: WebSocketState.Open })
                         {
-                            try { _unityWs.CloseAsync(WebSocketCloseStatus.NormalClosure, "replaced", CancellationToken.None).Wait(); } catch { }
+                            try { _ = _unityWs.CloseAsync(WebSocketCloseStatus.NormalClosure, "replaced", new CancellationTokenSource(1000).Token); } catch { }
                         }
                         _unityWs = unityWs;
                     }
@@ -197,10 +210,10 @@ namespace DalteDex.Bridge
                 if (!_heldOps.IsEmpty)
                 {
                     Log($"flushing {_heldOps.Count} held operation(s) to Unity");
-                    // The state is checked after each dequeue, so if the socket closes mid-flush,
-                    // the op just dequeued is lost and the rest stay queued.
-                    while (_heldOps.TryDequeue(out var op) && unityWs.State == WebSocketState.Open)
-                        await unityWs.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(op)), WebSocketMessageType.Text, true, ct);
+                    // The state is checked before each dequeue, so if the socket closes mid-flush,
+                    // the rest stay queued.
+                    while (unityWs.State == WebSocketState.Open && _heldOps.TryDequeue(out var op))
+                        await SendAsync(unityWs, _unitySend, op);
                 }
 
                 while (unityWs.State == WebSocketState.Open && !ct.IsCancellationRequested)
@@ -228,6 +241,7 @@ namespace DalteDex.Bridge
                     // The reference check keeps a replaced connection from clearing its successor.
                     if (ReferenceEquals(_unityWs, unityWs)) _unityWs = null;
                 }
+                unityWs.Dispose();
             }
         }
 
@@ -290,8 +304,7 @@ namespace DalteDex.Bridge
                 // case the op is neither sent nor held, and it gets no reply.
                 if (_unityWs is { State: WebSocketState.Open } ws)
                 {
-                    var bytes = Encoding.UTF8.GetBytes(raw);
-                    _ = ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+                    _ = SendAsync(ws, _unitySend, raw);
 
                     // File ops get a fallback: if Unity doesn't answer in 2.5s, bridge reads from disk.
                     if (FsTools.Contains(op) && !string.IsNullOrEmpty(id))
@@ -310,6 +323,7 @@ namespace DalteDex.Bridge
                                 // Unity or disk, never both.
                                 if (_pendingFallback.TryRemove(id, out var remaining))
                                 {
+                                    _servedFromDisk[id] = 0;
                                     Log($"fallback: Unity did not answer {op} in {FallbackTimeoutMs}ms - reading disk");
                                     HandleFsRead(msg);
                                 }
@@ -338,6 +352,7 @@ namespace DalteDex.Bridge
             {
                 // Cancel the disk-read fallback if Unity answered.
                 if (id != null && _pendingFallback.TryRemove(id, out var cts)) cts.Cancel();
+                else if (id != null && _servedFromDisk.TryRemove(id, out _)) { Log($"unity-> late operation_result id={id} dropped: answered from disk"); return; }
                 Log($"unity-> operation_result id={id}");
             }
             else
@@ -384,7 +399,7 @@ namespace DalteDex.Bridge
                 await Task.Delay(5000, ct);
                 try
                 {
-                    var p = Process.GetProcessById(_config.ParentPid);
+                    using var p = Process.GetProcessById(_config.ParentPid);
                     // A missing pid makes GetProcessById throw, and that lands in the catch just
                     // like an exited process.
                     if (p == null || p.HasExited) throw new Exception("gone");
@@ -558,7 +573,7 @@ namespace DalteDex.Bridge
             }
 
             // --- phase 1: resolve + validate + apply IN MEMORY (nothing written yet: a fail leaves disk untouched) ---
-            string fullRoot = Path.GetFullPath(_config.ProjectPath);
+            string fullRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(string.IsNullOrEmpty(_config.ProjectPath) ? "." : _config.ProjectPath));
             var seen = new HashSet<string>();
             var planned = new List<(string FullPath, string Content, List<(int Idx, int Line, int Count)> Results, bool Crlf, int OriginalChars)>();
             foreach (var (label, scriptPath, fileName, edits) in items)
@@ -607,8 +622,7 @@ namespace DalteDex.Bridge
                         // The refresh op id is derived from the update id, so Unity's reply to it
                         // can be matched back to the originating update.
                         string nudge = "{\"type\":\"operation\",\"operationType\":\"FORCE_REFRESH_ASSETS\",\"operationId\":\"bridge_refresh_" + id + "\",\"parameters\":{\"_source\":\"bridge_script_update\"}}";
-                        var bytes = Encoding.UTF8.GetBytes(nudge);
-                        _ = ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+                        _ = SendAsync(ws, _unitySend, nudge);
                     }
                 }
             }
@@ -748,9 +762,16 @@ namespace DalteDex.Bridge
             // results computed while reconnecting.
             if (_serverWs is { State: WebSocketState.Open } ws)
             {
-                var bytes = Encoding.UTF8.GetBytes(raw);
-                _ = ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+                _ = SendAsync(ws, _serverSend, raw);
             }
+        }
+
+        private static async Task SendAsync(WebSocket ws, SemaphoreSlim gate, string raw)
+        {
+            await gate.WaitAsync();
+            try { await ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(raw)), WebSocketMessageType.Text, true, CancellationToken.None); }
+            catch (Exception ex) { Log($"send failed: {ex.Message}"); }
+            finally { gate.Release(); }
         }
 
         private void SendToServer(object obj) => SendRawToServer(JsonSerializer.Serialize(obj));
