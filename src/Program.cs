@@ -97,7 +97,8 @@ class Program
             // ── PLAYBACK TIME INTERPOLATION ──
             // Many players (like Spotify) freeze the timeline position for 1-2 seconds.
             // We detect when the position changes and use local time to interpolate between updates.
-            if (Math.Abs(position - lastPosition) > 0.3) {
+            // While not playing the anchor follows the reported position, so paused time is never added.
+            if (Math.Abs(position - lastPosition) > 0.3 || mediaState != "playing") {
                 lastPosition = position;
                 lastPositionTimestamp = DateTime.Now;
             }
@@ -112,7 +113,7 @@ class Program
             // The MinValue check skips interpolation until an anchor has been set. A track
             // reported at 0 stays at 0 until its position passes 0.3.
             if (mediaState == "playing" && lastPositionTimestamp != DateTime.MinValue) {
-                // Add elapsed time since the last ACTUAL position change
+                // Add elapsed time since the anchor was set
                 TimeSpan elapsed = DateTime.Now - lastPositionTimestamp;
                 effectivePosition += elapsed.TotalSeconds * playbackRate;
             }
