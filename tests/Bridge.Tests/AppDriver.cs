@@ -82,6 +82,10 @@ sealed class AppDriver : IDisposable
 
     public T Vm<T>() => (T)Top.BindingContext!;
 
+    /// <summary>The navigation service the app gave a view model.</summary>
+    public static Prism.Navigation.INavigationService Navigation(ViewModels.ViewModelBase vm) =>
+        (Prism.Navigation.INavigationService)typeof(ViewModels.ViewModelBase).GetProperty("NavigationService", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(vm)!;
+
     public string Printed => _out.ToString();
 
     public Task Printed_(string text) => Until(() => Printed.Contains(text), $"'{text}' printed; printed: {Printed}");

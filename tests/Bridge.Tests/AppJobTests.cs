@@ -97,26 +97,37 @@ public class AppJobTests
         await app.LogInPromoter();
         var page = await app.Shown<Distributors>();
         var vm = app.Vm<DistributorsViewModel>();
+        await AppDriver.Until(() => vm.DrugsLst?.Count == 3, "the products");
         Assert.Equal(["All", "Nour Pharma", "Delta Medical"], vm.DistributorLst.Select(d => d.Name));
         Assert.Equal(3, vm.DistributorLst[0].CountsOfDrugs);
-        Assert.Equal(3, vm.DrugsLst.Count);
 
         vm.SelectCategoryCommand.Execute(vm.DistributorLst[2]);
+        await AppDriver.Until(() => vm.DrugsLst.Count == 1, "the category's products");
         Assert.Equal(["Ventolin Inhaler"], vm.DrugsLst.Select(d => d.Name));
         Assert.Equal((true, false, "#F4C03E"), (vm.DistributorLst[2].selected, vm.DistributorLst[0].selected, vm.DistributorLst[2].backgroundColor));
         vm.SelectCategoryCommand.Execute(vm.DistributorLst[0]);
-        Assert.Equal(3, vm.DrugsLst.Count);
+        await AppDriver.Until(() => vm.DrugsLst.Count == 3, "all products");
 
         var searchBar = page.FindByName<SearchBar>("searchBar");
         searchBar.Text = "pan";
         searchBar.OnSearchButtonPressed();
+        await AppDriver.Until(() => vm.DrugsLst.Count == 1, "the search result");
         Assert.Equal(["Panadol Extra"], vm.DrugsLst.Select(d => d.Name));
         searchBar.Text = "";
-        Assert.Equal(3, vm.DrugsLst.Count);
+        await AppDriver.Until(() => vm.DrugsLst.Count == 3, "all products again");
 
         vm.NavigateToDrugPageCommand.Execute(vm.DrugsLst[1]);
         await app.Shown<DrugView>();
         Assert.Equal("Brufen", app.Vm<DrugViewViewModel>().ModelDrug.Name);
+
+        // With the service down the page still opens, its lists empty.
+        Helpers.Globals.BASE_URL = "http://127.0.0.1:" + AppDriver.FreePort();
+        var result = await AppDriver.Navigation(vm).NavigateAsync("/MainTabPromoter?selectedTab=Distributors");
+        Assert.Null(result.Exception);
+        await AppDriver.Until(() => app.Top is Distributors shown && shown != page, "a new Distributors page");
+        int printed = app.Printed.Length;
+        app.Vm<DistributorsViewModel>().SearchCmd.Execute("pan");
+        await AppDriver.Until(() => app.Printed.Substring(printed).Contains("[loading hidden]"), "the loading mask hidden");
     }
 
     [Fact]
@@ -125,10 +136,11 @@ public class AppJobTests
         using var app = await AppDriver.Start();
         await app.LogInPromoter();
         var distributors = app.Vm<DistributorsViewModel>();
-        var nav = (Prism.Navigation.INavigationService)typeof(ViewModelBase).GetProperty("NavigationService", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(distributors)!;
-        await nav.NavigateAsync("DrugListView", new Prism.Navigation.NavigationParameters { { "model", distributors.DistributorLst[1] } });
+        await AppDriver.Until(() => distributors.DistributorLst?.Count == 3, "the distributors");
+        await AppDriver.Navigation(distributors).NavigateAsync("DrugListView", new Prism.Navigation.NavigationParameters { { "model", distributors.DistributorLst[1] } });
         await app.Shown<DrugListView>();
         var vm = app.Vm<DrugListViewViewModel>();
+        await AppDriver.Until(() => vm.DrugsLst != null, "the distributor's products");
         Assert.Equal(["Panadol Extra", "Brufen"], vm.DrugsLst.Select(d => d.Name));
         Assert.Equal("JD 2.5", vm.DrugsLst[0].PriceFormat);
 
@@ -149,6 +161,7 @@ public class AppJobTests
         using var app = await AppDriver.Start();
         await app.LogInPromoter();
         var distributors = app.Vm<DistributorsViewModel>();
+        await AppDriver.Until(() => distributors.DrugsLst?.Count == 3, "the products");
         distributors.NavigateToDrugPageCommand.Execute(distributors.DrugsLst[0]);
         var page = await app.Shown<DrugView>();
         var vm = app.Vm<DrugViewViewModel>();

@@ -16,7 +16,7 @@ public class RuleTests
         Assert.Equal("The user name or password is incorrect.", vm.Message);
         Helpers.Globals.BASE_URL = "http://127.0.0.1:" + AppDriver.FreePort();
         await app.LogIn("promoter@example.com", "Promoter#2024");
-        Assert.Equal("email or password is incorrect.", vm.Message);
+        Assert.Equal("Oops! Something went wrong.", vm.Message);
         Assert.IsType<Login>(app.Top);
     }
 
@@ -30,10 +30,13 @@ public class RuleTests
         app.Vm<PharmacistInfoViewModel>().ChangePasswordCmd.Execute();
         await app.Shown<ChangePassword>();
         var change = app.Vm<ChangePasswordViewModel>();
-        (change.CurrentPassword, change.NewPassword, change.ConfirmPassword) = ("short", "Store#2025", "Store#2025");
+        (change.CurrentPassword, change.NewPassword) = ("Store#2024", "Store#2025");
+        change.ChangePassCmd.Execute();
+        await app.Printed_("[alert] Please Fill All Fields!");
+        (change.NewPassword, change.ConfirmPassword) = ("short", "short");
         change.ChangePassCmd.Execute();
         await app.Printed_("[alert] Password Must be at least 8");
-        (change.CurrentPassword, change.ConfirmPassword) = ("Store#2024", "Store#2026");
+        (change.NewPassword, change.ConfirmPassword) = ("Store#2025", "Store#2026");
         change.ChangePassCmd.Execute();
         await app.Printed_("[alert] Password Doen't Match");
         (change.CurrentPassword, change.ConfirmPassword) = ("Wrong#2024", "Store#2025");

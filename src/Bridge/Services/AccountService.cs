@@ -32,7 +32,7 @@ namespace Bridge.Services
                     new KeyValuePair< string, string >( "Password", password ),
                     new KeyValuePair< string, string >( "grant_type", "password" )
                 };
-                HttpClient Client = new HttpClient();
+                using HttpClient Client = new HttpClient();
                 HttpContent content = new FormUrlEncodedContent(pairs);
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
                 HttpResponseMessage respone = await Client.PostAsync(Globals.BASE_URL + "/Token", content);
@@ -55,12 +55,12 @@ namespace Bridge.Services
             catch (Exception ex)
             {
                 // Any exception, including a network failure or an unparsable body, is reported to
-                // the caller with the same incorrect-credentials message as a rejected login.
+                // the caller as a failure of its own, not as a rejected login.
                 Crashes.TrackError(ex);
                 model.success = false;
                 model.error = new LoginErrorModel() {
                     error = "error occured",
-                    error_description = "email or password is incorrect."
+                    error_description = "Oops! Something went wrong."
                 };
             }
             return model;
@@ -71,7 +71,7 @@ namespace Bridge.Services
         /// </summary>
         public async Task<Boolean> RegisterAsync(RegisterModel model)
         {
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             try
             {
 
@@ -98,7 +98,7 @@ namespace Bridge.Services
         public async Task<string> AddPharmacistAsync(PromotersModel model)
         {
             string result = "";
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             try
             {
                 string json = JsonConvert.SerializeObject(model);
@@ -122,7 +122,7 @@ namespace Bridge.Services
         public async Task<string> AddPromotersAsync(PromotersModel model)
         {
             string result = "";
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             try
             {
                 string json = JsonConvert.SerializeObject(model);
@@ -149,7 +149,7 @@ namespace Bridge.Services
         {
             try
             {
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
                 HttpContent content = new StringContent("");
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
@@ -176,7 +176,7 @@ namespace Bridge.Services
         {
             try
             {
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
                 HttpContent content = new StringContent("");
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
@@ -203,7 +203,7 @@ namespace Bridge.Services
         public async Task<Boolean> UpdatePharmacistAsync(PharmacistModel model)
         {
             Boolean result = false;
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             try
             {
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
@@ -231,7 +231,7 @@ namespace Bridge.Services
         public async Task<Boolean> UpdatePromotersAsync(PromotersModel model)
         {
             Boolean result = false;
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             try
             {
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
@@ -260,7 +260,7 @@ namespace Bridge.Services
         public async Task<Boolean> DeleteUserAsync(string username)
         {
             Boolean result = false;
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             try
             {
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
@@ -291,7 +291,7 @@ namespace Bridge.Services
         public async Task<Boolean> ChnagePasswordAsync(ChangePasswordBindingModel model)
         {
             Boolean result = false;
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             try
             {
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
@@ -318,7 +318,7 @@ namespace Bridge.Services
         public async Task<Boolean> ResetPasswordAsync(string username)
         {
             Boolean result = false;
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             try
             {
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
@@ -352,7 +352,7 @@ namespace Bridge.Services
         public async Task<Boolean> ForgetPasswordAsync(string username, string password, string code)
         {
             Boolean result = false;
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             try
             {
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);

@@ -24,7 +24,7 @@ namespace Bridge.Services
             DrugsModel model = new DrugsModel();
             try
             {
-                HttpClient Client = new HttpClient();
+                using HttpClient Client = new HttpClient();
                 Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
                 var response = await Client.GetAsync(Globals.BASE_URL + string.Format("/api/Code/GetInfoByCode?code={0}&email={1}", Uri.EscapeDataString(code ?? ""), Uri.EscapeDataString(Settings.Email ?? "")));
                 if (!response.IsSuccessStatusCode)
@@ -50,7 +50,7 @@ namespace Bridge.Services
             string result = "";
             try
             {
-                HttpClient Client = new HttpClient();
+                using HttpClient Client = new HttpClient();
                 Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
                 var response = await Client.GetAsync(Globals.BASE_URL + string.Format("/api/Code/GenerateCodeForPromoters?DrugsID={0}&email={1}", Uri.EscapeDataString(code ?? ""), Uri.EscapeDataString(Settings.Email ?? "")));
                 if (!response.IsSuccessStatusCode)
@@ -76,7 +76,7 @@ namespace Bridge.Services
             DrugsModel model = new DrugsModel();
             try
             {
-                HttpClient Client = new HttpClient();
+                using HttpClient Client = new HttpClient();
                 Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
                 var response = await Client.GetAsync(Globals.BASE_URL + string.Format("/api/Code/ReadCodePromoters?code={0}", Uri.EscapeDataString(code ?? "")));
                 if (!response.IsSuccessStatusCode)
@@ -102,7 +102,7 @@ namespace Bridge.Services
             Boolean result = false;
             try
             {
-                HttpClient Client = new HttpClient();
+                using HttpClient Client = new HttpClient();
                 Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
                 var response = await Client.GetAsync(Globals.BASE_URL + string.Format("/api/Code/SendCodePromoters?code={0}&email={1}&CodeFromPharmacist={2}", Uri.EscapeDataString(code ?? ""), Uri.EscapeDataString(Settings.Email ?? ""), Uri.EscapeDataString(drugCode ?? "")));
                 if (!response.IsSuccessStatusCode)

@@ -31,7 +31,7 @@ namespace Bridge.Services
                 {
                     id = "";
                 }
-                HttpClient Client = new HttpClient();
+                using HttpClient Client = new HttpClient();
                 Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
                 var response = await Client.GetAsync(string.Format("{0}/api/Drugs/GetAllDrugs?name={1}&id={2}", Globals.BASE_URL,Uri.EscapeDataString(name ?? ""),Uri.EscapeDataString(id ?? "")));
                 if (!response.IsSuccessStatusCode)
@@ -59,7 +59,7 @@ namespace Bridge.Services
             ObservableCollection<DistributorModel> model = new ObservableCollection<DistributorModel>();
             try
             {
-                HttpClient Client = new HttpClient();
+                using HttpClient Client = new HttpClient();
                 Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
                 var response = await Client.GetAsync(string.Format("{0}/api/Distributor/GetDistributor", Globals.BASE_URL));
                 if (!response.IsSuccessStatusCode)
@@ -89,7 +89,7 @@ namespace Bridge.Services
             String result = "";
             try
             {
-                HttpClient Client = new HttpClient();
+                using HttpClient Client = new HttpClient();
                 Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
                 HttpContent content = new StringContent("");
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
@@ -117,7 +117,7 @@ namespace Bridge.Services
             String result = "";
             try
             {
-                HttpClient Client = new HttpClient();
+                using HttpClient Client = new HttpClient();
                 Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
                 HttpContent content = new StringContent("");
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
@@ -147,7 +147,7 @@ namespace Bridge.Services
             List<ReportCommon> result = new List<ReportCommon>();
             try
             {
-                HttpClient Client = new HttpClient();
+                using HttpClient Client = new HttpClient();
                 Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
                 HttpContent content = new StringContent("");
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
@@ -175,7 +175,7 @@ namespace Bridge.Services
             List<ReportCommon> result = new List<ReportCommon>();
             try
             {
-                HttpClient Client = new HttpClient();
+                using HttpClient Client = new HttpClient();
                 Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", Settings.AccessToken);
                 HttpContent content = new StringContent("");
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/json");

@@ -33,12 +33,17 @@ namespace Bridge.ViewModels
         {
             try
             {
-                if (CurrentPassword.Length > 32)
+                if (string.IsNullOrEmpty(CurrentPassword) || string.IsNullOrEmpty(NewPassword) || string.IsNullOrEmpty(ConfirmPassword))
+                {
+                    await UserDialogs.Instance.AlertAsync("Please Fill All Fields!");
+                    return;
+                }
+                if (NewPassword.Length > 32)
                 {
                     await UserDialogs.Instance.AlertAsync("Password Must be less than 32");
                     return;
                 }
-                if (CurrentPassword.Length < 8)
+                if (NewPassword.Length < 8)
                 {
                     await UserDialogs.Instance.AlertAsync("Password Must be at least 8");
                     return;

@@ -2,6 +2,7 @@ using Acr.UserDialogs;
 using Bridge.Models;
 using Bridge.Services;
 using Bridge.Views;
+using Microsoft.AppCenter.Crashes;
 using Prism.Navigation;
 using System;
 using System.Collections.ObjectModel;
@@ -25,8 +26,16 @@ namespace Bridge.ViewModels
         DrugsService service = new DrugsService();
         public DistributorsViewModel(INavigationService navigationService) : base(navigationService)
         {
-            Task.Run(async () => { await LoadDataAsync(); }).Wait();
-            Task.Run(async () => { await LoadProductsAsync("-1"); }).Wait();
+            // Loaded on the main thread without blocking it; a failed load leaves the lists empty.
+            Device.BeginInvokeOnMainThread(async () =>
+            {
+                try
+                {
+                    await LoadDataAsync();
+                    await LoadProductsAsync("-1");
+                }
+                catch (Exception ex) { Crashes.TrackError(ex); }
+            });
             NavigateToDrugPageCommand = new Command<DrugsModel>(async (param) => await NavigateToDrugPage(param));
             SelectCategoryCommand = new Command<DistributorModel>((p) => ExecuteSelectCategoryCommand(p));
             SearchCmd = new Command<string>((p) => ExecuteSearchCommand(p));
@@ -34,7 +43,7 @@ namespace Bridge.ViewModels
 
         }
 
-        void ExecuteSelectCategoryCommand(DistributorModel model)
+        async void ExecuteSelectCategoryCommand(DistributorModel model)
         {
             int pos = DistributorLst.ToList().FindIndex((p) => p.Name == model.Name);
             if (pos > -1)
@@ -45,34 +54,43 @@ namespace Bridge.ViewModels
                 DistributorLst[pos].backgroundColor = "#F4C03E";
             }
             UserDialogs.Instance.ShowLoading("Loading", MaskType.Black);
-            Task.Run(async () => { await LoadProductsAsync(model.ID); }).Wait();
+            try { await LoadProductsAsync(model.ID); }
+            catch (Exception ex) { Crashes.TrackError(ex); }
             UserDialogs.Instance.HideLoading();
 
 
         }
-        void ExecuteSearchCommand(string query)
+        async void ExecuteSearchCommand(string query)
         {
             UserDialogs.Instance.ShowLoading("Loading", MaskType.Black);
-            Task.Run(async () => { await LoadProductsAsync("-1", query); }).Wait();
-            UnselectGroupItems();
-            DistributorLst[0].selected = true;
-            DistributorLst[0].textColor = "#FFFFFF";
-            DistributorLst[0].backgroundColor = "#F4C03E";
+            try
+            {
+                await LoadProductsAsync("-1", query);
+                UnselectGroupItems();
+                DistributorLst[0].selected = true;
+                DistributorLst[0].textColor = "#FFFFFF";
+                DistributorLst[0].backgroundColor = "#F4C03E";
+            }
+            catch (Exception ex) { Crashes.TrackError(ex); }
             UserDialogs.Instance.HideLoading();
 
         }
 
-        void ExecuteTextSearchCommand(string query)
+        async void ExecuteTextSearchCommand(string query)
         {
 
             if (string.IsNullOrWhiteSpace(query))
             {
                 UserDialogs.Instance.ShowLoading("Loading", MaskType.Black);
-                Task.Run(async () => { await LoadProductsAsync("-1", query); }).Wait();
-                UnselectGroupItems();
-                DistributorLst[0].selected = true;
-                DistributorLst[0].textColor = "#FFFFFF";
-                DistributorLst[0].backgroundColor = "#F4C03E";
+                try
+                {
+                    await LoadProductsAsync("-1", query);
+                    UnselectGroupItems();
+                    DistributorLst[0].selected = true;
+                    DistributorLst[0].textColor = "#FFFFFF";
+                    DistributorLst[0].backgroundColor = "#F4C03E";
+                }
+                catch (Exception ex) { Crashes.TrackError(ex); }
                 UserDialogs.Instance.HideLoading();
             }
         }

@@ -36,13 +36,13 @@ namespace Bridge.ViewModels
 
         
 
-        public override void OnNavigatedTo(INavigationParameters parameters)
+        public override async void OnNavigatedTo(INavigationParameters parameters)
         {
             if (parameters.ContainsKey("model"))
             {
                 DistributorModel data = parameters["model"] as DistributorModel;
                 DistributorID = data.ID;
-                Task.Run(async () => { await LoadDataAsync(data.ID); }).Wait();
+                await LoadDataAsync(data.ID);
             }
         }
 
