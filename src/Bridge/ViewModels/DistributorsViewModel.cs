@@ -76,22 +76,12 @@ namespace Bridge.ViewModels
 
         }
 
-        async void ExecuteTextSearchCommand(string query)
+        void ExecuteTextSearchCommand(string query)
         {
 
             if (string.IsNullOrWhiteSpace(query))
             {
-                UserDialogs.Instance.ShowLoading("Loading", MaskType.Black);
-                try
-                {
-                    await LoadProductsAsync("-1", query);
-                    UnselectGroupItems();
-                    DistributorLst[0].selected = true;
-                    DistributorLst[0].textColor = "#FFFFFF";
-                    DistributorLst[0].backgroundColor = "#F4C03E";
-                }
-                catch (Exception ex) { Crashes.TrackError(ex); }
-                UserDialogs.Instance.HideLoading();
+                ExecuteSearchCommand(query);
             }
         }
 

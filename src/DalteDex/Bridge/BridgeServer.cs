@@ -573,7 +573,6 @@ namespace DalteDex.Bridge
             }
 
             // --- phase 1: resolve + validate + apply IN MEMORY (nothing written yet: a fail leaves disk untouched) ---
-            string fullRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(string.IsNullOrEmpty(_config.ProjectPath) ? "." : _config.ProjectPath));
             var seen = new HashSet<string>();
             var planned = new List<(string FullPath, string Content, List<(int Idx, int Line, int Count)> Results, bool Crlf, int OriginalChars)>();
             foreach (var (label, scriptPath, fileName, edits) in items)
@@ -582,7 +581,7 @@ namespace DalteDex.Bridge
                 if (target == null) { fail($"{label}: file not found ({(string.IsNullOrEmpty(scriptPath) ? fileName : scriptPath)})"); return; }
                 string full = Path.GetFullPath(target);
                 // sandbox: never write outside the project (defends against a compromised server)
-                if (!full.StartsWith(fullRoot + Path.DirectorySeparatorChar))
+                if (!IsUnderProjectRoot(full))
                 { fail($"{label}: path escapes project root"); return; }
                 // The same file reached twice, for example by scriptPath in one entry and fileName
                 // in another, is rejected. Its second edit set would otherwise overwrite the first
