@@ -1,7 +1,7 @@
 namespace Bridge.Models
 {
     /// <summary>
-    /// Serialized as the JSON body of ChnagePasswordAsync, so the property names are the JSON keys.
+    /// Serialized as the JSON body of ChangePasswordAsync, so the property names are the JSON keys.
     /// </summary>
     public class ChangePasswordBindingModel
     {

@@ -35,11 +35,11 @@ namespace Bridge.Services
                 using HttpClient Client = new HttpClient();
                 HttpContent content = new FormUrlEncodedContent(pairs);
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
-                HttpResponseMessage respone = await Client.PostAsync(Globals.BASE_URL + "/Token", content);
-                string serialized = await respone.Content.ReadAsStringAsync();
+                HttpResponseMessage response = await Client.PostAsync(Globals.BASE_URL + "/Token", content);
+                string serialized = await response.Content.ReadAsStringAsync();
                 // The body is read before the status check because both branches deserialize it,
                 // as token data on success or as the server's error otherwise.
-                if (respone.IsSuccessStatusCode)
+                if (response.IsSuccessStatusCode)
                 {
                     LoginSuccessModel result = JsonConvert.DeserializeObject<LoginSuccessModel>(serialized);
                     model.data = result;
@@ -78,9 +78,9 @@ namespace Bridge.Services
                 string json = JsonConvert.SerializeObject(model);
                 HttpContent content = new StringContent(json);
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                HttpResponseMessage respone = await client.PostAsync(Globals.BASE_URL + "/api/Account/Register", content);
-                string result = await respone.Content.ReadAsStringAsync();
-                return respone.IsSuccessStatusCode;
+                HttpResponseMessage response = await client.PostAsync(Globals.BASE_URL + "/api/Account/Register", content);
+                string result = await response.Content.ReadAsStringAsync();
+                return response.IsSuccessStatusCode;
             }
             catch (Exception ex)
             {
@@ -288,7 +288,7 @@ namespace Bridge.Services
         /// Success is judged by the HTTP status alone. The body is read but its content does not
         /// affect the result.
         /// </summary>
-        public async Task<Boolean> ChnagePasswordAsync(ChangePasswordBindingModel model)
+        public async Task<Boolean> ChangePasswordAsync(ChangePasswordBindingModel model)
         {
             Boolean result = false;
             using HttpClient client = new HttpClient();

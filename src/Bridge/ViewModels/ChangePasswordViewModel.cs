@@ -61,7 +61,7 @@ namespace Bridge.ViewModels
                    
                 };
                
-                bool flag = await _apiService.ChnagePasswordAsync(_model);
+                bool flag = await _apiService.ChangePasswordAsync(_model);
                 if (flag)
                 {
                     await UserDialogs.Instance.AlertAsync("Password Changed Successfully!");
