@@ -124,7 +124,7 @@ namespace Bridge.ViewModels
             catch { }
         }
         
-        public void NRoot()
+        public void PopToRootIfActive()
         {
             if (isActive)
             {

@@ -16,7 +16,7 @@ namespace Bridge.Views
         {
             // The casts throw unless the autowired BindingContext is a DrugViewViewModel.
             base.OnAppearing();
-            ((ViewModels.DrugViewViewModel)BindingContext).NRoot();
+            ((ViewModels.DrugViewViewModel)BindingContext).PopToRootIfActive();
             ((ViewModels.DrugViewViewModel)BindingContext).isActive = true;
         }
 
