@@ -41,14 +41,12 @@ namespace Bridge.Services
                 // as token data on success or as the server's error otherwise.
                 if (response.IsSuccessStatusCode)
                 {
-                    LoginSuccessModel result = JsonConvert.DeserializeObject<LoginSuccessModel>(serialized);
-                    model.data = result;
+                    model.data = JsonConvert.DeserializeObject<LoginSuccessModel>(serialized);
                     model.success = true;
                 }
                 else
                 {
-                    LoginErrorModel result = JsonConvert.DeserializeObject<LoginErrorModel>(serialized);
-                    model.error = result;
+                    model.error = JsonConvert.DeserializeObject<LoginErrorModel>(serialized);
                     model.success = false;
                 }
             }
@@ -106,8 +104,7 @@ namespace Bridge.Services
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
                 HttpResponseMessage response = await client.PostAsync(Globals.BASE_URL + "/api/Pharmacist/AddPharmacist", content);
                 string serialized = await response.Content.ReadAsStringAsync();
-                string id = JsonConvert.DeserializeObject<string>(serialized);
-                result = id;
+                result = JsonConvert.DeserializeObject<string>(serialized);
             }
             catch (Exception ex)
             {
@@ -130,8 +127,7 @@ namespace Bridge.Services
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
                 HttpResponseMessage response = await client.PostAsync(Globals.BASE_URL + "/api/Promoters/AddPromoters", content);
                 string serialized = await response.Content.ReadAsStringAsync();
-                string id = JsonConvert.DeserializeObject<string>(serialized);
-                result = id;
+                result = JsonConvert.DeserializeObject<string>(serialized);
             }
             catch (Exception ex)
             {
@@ -159,8 +155,7 @@ namespace Bridge.Services
                     return null;
                 }
                 string serialized = await response.Content.ReadAsStringAsync();
-                PromotersModel result = JsonConvert.DeserializeObject<PromotersModel>(serialized);
-                return result;
+                return JsonConvert.DeserializeObject<PromotersModel>(serialized);
             }
             catch (Exception ex)
             {
@@ -186,8 +181,7 @@ namespace Bridge.Services
                     return null;
                 }
                 string serialized = await response.Content.ReadAsStringAsync();
-                PharmacistModel result = JsonConvert.DeserializeObject<PharmacistModel>(serialized);
-                return result;
+                return JsonConvert.DeserializeObject<PharmacistModel>(serialized);
             }
             catch (Exception ex)
             {

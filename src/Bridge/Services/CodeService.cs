@@ -32,8 +32,7 @@ namespace Bridge.Services
                     return model;
                 }
                 string serialized = await response.Content.ReadAsStringAsync();
-                var result = JsonConvert.DeserializeObject<DrugsModel>(serialized);
-                model = result;
+                model = JsonConvert.DeserializeObject<DrugsModel>(serialized);
             }
             catch (Exception ex)
             {
@@ -84,8 +83,7 @@ namespace Bridge.Services
                     return model;
                 }
                 string serialized = await response.Content.ReadAsStringAsync();
-                var result = JsonConvert.DeserializeObject<DrugsModel>(serialized);
-                model = result;
+                model = JsonConvert.DeserializeObject<DrugsModel>(serialized);
             }
             catch (Exception ex)
             {

@@ -41,8 +41,7 @@ namespace Bridge.Services
                 string serialized = await response.Content.ReadAsStringAsync();
                 // A body of "null" yields null, which replaces the empty collection and is
                 // returned.
-                var result = JsonConvert.DeserializeObject<ObservableCollection<DrugsModel>>(serialized);
-                model = result;
+                model = JsonConvert.DeserializeObject<ObservableCollection<DrugsModel>>(serialized);
             }
             catch (Exception ex)
             {
@@ -67,8 +66,7 @@ namespace Bridge.Services
                     return model;
                 }
                 string serialized = await response.Content.ReadAsStringAsync();
-                var result = JsonConvert.DeserializeObject<ObservableCollection<DistributorModel>>(serialized);
-                model = result;
+                model = JsonConvert.DeserializeObject<ObservableCollection<DistributorModel>>(serialized);
                 // These colours override the DistributorModel constructor defaults, so "All" shows
                 // as the highlighted choice. It is inserted at index 0 so it always appears first.
                 model.Insert(0, new DistributorModel { ID = "-1", Name = "All", LogoPic = "product.png",selected=true, backgroundColor = "#F4C03E", textColor = "#FFFFFF" });
@@ -99,8 +97,7 @@ namespace Bridge.Services
                     return result;
                 }
                 string serialized = await response.Content.ReadAsStringAsync();
-                var bal = JsonConvert.DeserializeObject<String>(serialized);
-                result = bal;
+                result = JsonConvert.DeserializeObject<String>(serialized);
             }
             catch (Exception ex)
             {
@@ -127,8 +124,7 @@ namespace Bridge.Services
                     return result;
                 }
                 string serialized = await response.Content.ReadAsStringAsync();
-                var bal = JsonConvert.DeserializeObject<String>(serialized);
-                result = bal;
+                result = JsonConvert.DeserializeObject<String>(serialized);
             }
             catch (Exception ex)
             {
@@ -157,8 +153,7 @@ namespace Bridge.Services
                     return result;
                 }
                 string serialized = await response.Content.ReadAsStringAsync();
-                var model = JsonConvert.DeserializeObject<List<ReportCommon>>(serialized);
-                result = model;
+                result = JsonConvert.DeserializeObject<List<ReportCommon>>(serialized);
             }
             catch (Exception ex)
             {
@@ -185,8 +180,7 @@ namespace Bridge.Services
                     return result;
                 }
                 string serialized = await response.Content.ReadAsStringAsync();
-                var model = JsonConvert.DeserializeObject<List<ReportCommon>>(serialized);
-                result = model;
+                result = JsonConvert.DeserializeObject<List<ReportCommon>>(serialized);
             }
             catch (Exception ex)
             {
