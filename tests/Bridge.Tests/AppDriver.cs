@@ -88,7 +88,7 @@ sealed class AppDriver : IDisposable
 
     public string Printed => _out.ToString();
 
-    public Task Printed_(string text) => Until(() => Printed.Contains(text), $"'{text}' printed; printed: {Printed}");
+    public Task UntilPrinted(string text) => Until(() => Printed.Contains(text), $"'{text}' printed; printed: {Printed}");
 
     /// <summary>The lines the user will type: dialog answers and scanned codes.</summary>
     public void Type(params string[] lines) => Console.SetIn(new StringReader(string.Join("\n", lines) + "\n"));

@@ -10,7 +10,7 @@ namespace Bridge.Tests;
 public class AppJobTests
 {
     [Fact]
-    public async Task A1_LogInAsPromoterOpensDistributors_AsRetailStoreOpensMain()
+    public async Task LogInAsPromoterOpensDistributors_AsRetailStoreOpensMain()
     {
         using (var app = await AppDriver.Start())
         {
@@ -29,7 +29,7 @@ public class AppJobTests
     }
 
     [Fact]
-    public async Task A2_RegisterARetailStore_ThenItIsNotApprovedYet()
+    public async Task RegisterARetailStore_ThenItIsNotApprovedYet()
     {
         using var app = await AppDriver.Start();
         app.Click("Create Account");
@@ -43,7 +43,7 @@ public class AppJobTests
         (vm.Promoters.FirstName, vm.Promoters.FamilyName, vm.Promoters.Phone, vm.Promoters.Pharmacy) = ("Rami", "Saleh", "0793333333", "Saleh Retail");
         app.Find<SfCheckBox>(c => c is not SfRadioButton).SendClicked();
         app.Click("Register");
-        await app.Printed_("[alert] Your account was created. You can log in once it is approved.");
+        await app.UntilPrinted("[alert] Your account was created. You can log in once it is approved.");
         await app.Shown<Login>();
 
         await app.LogIn("new@example.com", "Secret#123");
@@ -52,7 +52,7 @@ public class AppJobTests
     }
 
     [Fact]
-    public async Task A3_ForgotPassword_CodeFromTheServiceSetsANewPassword()
+    public async Task ForgotPassword_CodeFromTheServiceSetsANewPassword()
     {
         using var app = await AppDriver.Start();
         app.Vm<LoginViewModel>().ForgotPassword.Execute();
@@ -66,14 +66,14 @@ public class AppJobTests
         vm.Code = app.ApiLines.Last(l => l.StartsWith("reset code")).Split(": ")[1];
         (vm.Password, vm.ConfirmPassword) = ("Fresh#2025", "Fresh#2025");
         vm.ForgetPasswordCmd.Execute();
-        await app.Printed_("[alert] Reset Password was Successfully!");
+        await app.UntilPrinted("[alert] Reset Password was Successfully!");
         await app.Shown<Login>();
         await app.LogIn("promoter@example.com", "Fresh#2025");
         await app.Shown<Distributors>();
     }
 
     [Fact]
-    public async Task A4_ChangePasswordFromTheProfile()
+    public async Task ChangePasswordFromTheProfile()
     {
         using var app = await AppDriver.Start();
         await app.LogInStore();
@@ -84,14 +84,14 @@ public class AppJobTests
         var vm = app.Vm<ChangePasswordViewModel>();
         (vm.CurrentPassword, vm.NewPassword, vm.ConfirmPassword) = ("Store#2024", "Store#2025", "Store#2025");
         app.Click("Update");
-        await app.Printed_("[alert] Password Changed Successfully!");
+        await app.UntilPrinted("[alert] Password Changed Successfully!");
         await app.Shown<Login>();
         await app.LogIn("store@example.com", "Store#2025");
         await app.Shown<Main>();
     }
 
     [Fact]
-    public async Task A5_DistributorsCategoriesSearchAndOpenAProduct()
+    public async Task DistributorsCategoriesSearchAndOpenAProduct()
     {
         using var app = await AppDriver.Start();
         await app.LogInPromoter();
@@ -131,7 +131,7 @@ public class AppJobTests
     }
 
     [Fact]
-    public async Task A6_DrugListOfADistributor_SearchAndSelect()
+    public async Task DrugListOfADistributor_SearchAndSelect()
     {
         using var app = await AppDriver.Start();
         await app.LogInPromoter();
@@ -156,7 +156,7 @@ public class AppJobTests
     }
 
     [Fact]
-    public async Task A7_DrugViewDetailsDialogsAndThePromotersShare()
+    public async Task DrugViewDetailsDialogsAndThePromotersShare()
     {
         using var app = await AppDriver.Start();
         await app.LogInPromoter();
@@ -170,16 +170,16 @@ public class AppJobTests
         Assert.Single(page.ToolbarItems);
 
         AppDriver.Tap(page.FindByName<TextCell>("PriceDrug"));
-        await app.Printed_("[alert] Price: 2.5");
+        await app.UntilPrinted("[alert] Price: 2.5");
         AppDriver.Tap(page.FindByName<TextCell>("DosageForm"));
-        await app.Printed_("[alert] Notes: Pain and fever\n1-2 tablets every 6 hours\nB\nCompatible\nWarfarin\nLiver damage in overdose\n500 mg\nTablet");
+        await app.UntilPrinted("[alert] Notes: Pain and fever\n1-2 tablets every 6 hours\nB\nCompatible\nWarfarin\nLiver damage in overdose\n500 mg\nTablet");
 
         page.ToolbarItems[0].Command.Execute(null);
-        await app.Printed_("[share] " + app.Url + "/");
+        await app.UntilPrinted("[share] " + app.Url + "/");
         string code = app.Printed.Split('\n').First(l => l.StartsWith("[share] ")).Substring(("[share] " + app.Url + "/").Length).Trim();
         Assert.Contains("\"1\"", await app.Call("store@example.com", "Store#2024", HttpMethod.Get, $"/api/Code/SendCodePromoters?code={code}&email=store%40example.com&CodeFromPharmacist=P10-0001"));
         AppDriver.Tap(page.FindByName<TextCell>("URL"));
-        await app.Printed_("[browser] https://example.com/panadol");
+        await app.UntilPrinted("[browser] https://example.com/panadol");
 
         // Another tab and back: the DrugView appears again and its tab goes back to its root.
         var tabs = (TabbedPage)app.App.MainPage;
@@ -190,20 +190,20 @@ public class AppJobTests
     }
 
     [Fact]
-    public async Task A8_RetailStoreScansAProductCode()
+    public async Task RetailStoreScansAProductCode()
     {
         using var app = await AppDriver.Start();
         await app.LogInStore();
         app.Type("P10-0002");
         app.Click("Scan Product Code");
         await app.Shown<DrugView>();
-        await app.Printed_("[alert] your purchase was successful.");
+        await app.UntilPrinted("[alert] your purchase was successful.");
         Assert.Equal("Panadol Extra", app.Vm<DrugViewViewModel>().ModelDrug.Name);
         Assert.Contains("\"2.5\"", await app.Call("store@example.com", "Store#2024", HttpMethod.Post, "/api/Pharmacist/GetAmount?username=store%40example.com"));
     }
 
     [Fact]
-    public async Task A9_RetailStoreScansAPromoterCodeThenTheProduct_ACodeServesOnce()
+    public async Task RetailStoreScansAPromoterCodeThenTheProduct_ACodeServesOnce()
     {
         using var app = await AppDriver.Start();
         string code = (await app.Call("promoter@example.com", "Promoter#2024", HttpMethod.Get, "/api/Code/GenerateCodeForPromoters?DrugsID=20&email=promoter%40example.com")).Trim('"');
@@ -216,15 +216,15 @@ public class AppJobTests
 
         app.Type("P20-0001");
         vm.ScanQR.Execute();
-        await app.Printed_("[alert] Your purchase was successful.");
+        await app.UntilPrinted("[alert] Your purchase was successful.");
         app.Type("P20-0002");
         vm.ScanQR.Execute();
-        await app.Printed_("[alert] The QR is already used.");
+        await app.UntilPrinted("[alert] The QR is already used.");
         Assert.Contains("\"6.75\"", await app.Call("promoter@example.com", "Promoter#2024", HttpMethod.Post, "/api/Promoters/GetAmount?username=promoter%40example.com"));
     }
 
     [Fact]
-    public async Task A10_ProfileShowsAmount_UpdatesRefreshesAndOpensChangePassword()
+    public async Task ProfileShowsAmount_UpdatesRefreshesAndOpensChangePassword()
     {
         using var app = await AppDriver.Start();
         await app.LogInPromoter();
@@ -235,7 +235,7 @@ public class AppJobTests
 
         vm.FirstName = "Samir";
         app.Click("Update");
-        await app.Printed_("[alert] Updated Successfully!");
+        await app.UntilPrinted("[alert] Updated Successfully!");
         vm.FirstName = "edited, not saved";
         vm.RefreshCmd.Execute();
         await AppDriver.Until(() => vm.FirstName == "Samir" && !vm.IsBusy, "the profile reloaded");
@@ -245,7 +245,7 @@ public class AppJobTests
     }
 
     [Fact]
-    public async Task A11_TransactionsBetweenTwoDates()
+    public async Task TransactionsBetweenTwoDates()
     {
         using var app = await AppDriver.Start();
         await app.Call("store@example.com", "Store#2024", HttpMethod.Get, "/api/Code/GetInfoByCode?code=P11-0001&email=store%40example.com");
@@ -265,14 +265,14 @@ public class AppJobTests
     }
 
     [Fact]
-    public async Task A12_LogOutAsksFirst()
+    public async Task LogOutAsksFirst()
     {
         using var app = await AppDriver.Start();
         await app.LogInPromoter();
         var vm = (MainTabPromoterViewModel)app.App.MainPage.BindingContext;
         app.Type("No");
         vm.LogoutCmd.Execute();
-        await app.Printed_("[confirm] Warning: Are You Sure, Do You Want Logout ? (Yes/No)");
+        await app.UntilPrinted("[confirm] Warning: Are You Sure, Do You Want Logout ? (Yes/No)");
         Assert.IsType<MainTabPromoter>(app.App.MainPage);
         app.Type("Yes");
         app.App.MainPage.ToolbarItems[0].Command.Execute(null);
@@ -280,7 +280,7 @@ public class AppJobTests
     }
 
     [Fact]
-    public void A13_ConnectivityLostShowsNoInternetConnection()
+    public void ConnectivityLostShowsNoInternetConnection()
     {
         // examples/BridgeApp in a network namespace of its own, whose loopback is then taken down.
         var app = Path.Combine(AppDriver.Root, "examples/BridgeApp/bin/Debug/net10.0/BridgeApp.dll");

@@ -32,16 +32,16 @@ public class RuleTests
         var change = app.Vm<ChangePasswordViewModel>();
         (change.CurrentPassword, change.NewPassword) = ("Store#2024", "Store#2025");
         change.ChangePassCmd.Execute();
-        await app.Printed_("[alert] Please Fill All Fields!");
+        await app.UntilPrinted("[alert] Please Fill All Fields!");
         (change.NewPassword, change.ConfirmPassword) = ("short", "short");
         change.ChangePassCmd.Execute();
-        await app.Printed_("[alert] Password Must be at least 8");
+        await app.UntilPrinted("[alert] Password Must be at least 8");
         (change.NewPassword, change.ConfirmPassword) = ("Store#2025", "Store#2026");
         change.ChangePassCmd.Execute();
-        await app.Printed_("[alert] Password Doen't Match");
+        await app.UntilPrinted("[alert] Password Doen't Match");
         (change.CurrentPassword, change.ConfirmPassword) = ("Wrong#2024", "Store#2025");
         change.ChangePassCmd.Execute();
-        await app.Printed_("[alert] Oops! Something went wrong.");
+        await app.UntilPrinted("[alert] Oops! Something went wrong.");
         Assert.IsType<ChangePassword>(app.Top);
 
     }
@@ -53,20 +53,20 @@ public class RuleTests
         app.Vm<LoginViewModel>().ForgotPassword.Execute();
         await app.Shown<ResetPassword>();
         app.Click("Reset");
-        await app.Printed_("[alert] Please Fill All Fields!");
+        await app.UntilPrinted("[alert] Please Fill All Fields!");
         app.Vm<ResetPasswordViewModel>().Email = "nobody@example.com";
         app.Click("Reset");
-        await app.Printed_("[alert] Email is Incorrect");
+        await app.UntilPrinted("[alert] Email is Incorrect");
         app.Vm<ResetPasswordViewModel>().Email = "store@example.com";
         app.Click("Reset");
         await app.Shown<ForgetPassword>();
         var forget = app.Vm<ForgetPasswordViewModel>();
         (forget.Code, forget.Password, forget.ConfirmPassword) = ("000000", "Store#2030", "Store#2031");
         forget.ForgetPasswordCmd.Execute();
-        await app.Printed_("[alert] Password Doen't Match");
+        await app.UntilPrinted("[alert] Password Doen't Match");
         forget.ConfirmPassword = "Store#2030";
         forget.ForgetPasswordCmd.Execute();
-        await app.Printed_("[alert] Code is Incorrect");
+        await app.UntilPrinted("[alert] Code is Incorrect");
         Assert.IsType<ForgetPassword>(app.Top);
     }
 }

@@ -6,7 +6,7 @@ namespace DalteDex.Bridge.Tests;
 public class SettingsTests
 {
     [Fact]
-    public async Task B1_SettingsFromArgumentsAndEnvironment_MissingOneExitsWithItsName()
+    public async Task SettingsFromArgumentsAndEnvironment_MissingOneExitsWithItsName()
     {
         var cfg = BridgeConfig.Parse(["--client-id=a", "--token=x=y", "--port=7001", "--mode=sibling", "stray", "--nokey"]);
         Assert.Equal(("a", "x=y", 7001, ":bridge"), (cfg.ClientId, cfg.Token, cfg.LocalPort, cfg.Role));
@@ -32,7 +32,7 @@ public class SettingsTests
 public class UpstreamTests
 {
     [Fact]
-    public async Task B2_ConnectsWithHeadersAndPing_ReconnectsWhenClosed()
+    public async Task ConnectsWithHeadersAndPing_ReconnectsWhenClosed()
     {
         using var h = new Harness(mode: "sibling");
         var headers = await h.Relay.Connections.Reader.ReadAsync(new CancellationTokenSource(5000).Token);
@@ -46,7 +46,7 @@ public class UpstreamTests
     }
 
     [Fact]
-    public async Task B2_HeartbeatPingsEveryTwentySeconds()
+    public async Task HeartbeatPingsEveryTwentySeconds()
     {
         using var h = await Harness.Connected();
         var beat = await Ws.Next(h.Relay.Messages, 25000, skipType: null);
@@ -54,7 +54,7 @@ public class UpstreamTests
     }
 
     [Fact]
-    public async Task B7_ShutsDownWhenTheParentProcessIsGone()
+    public async Task ShutsDownWhenTheParentProcessIsGone()
     {
         using var parent = Process.Start(new ProcessStartInfo("sleep", "1"))!;
         using var h = new Harness(parentPid: parent.Id);
@@ -66,7 +66,7 @@ public class UpstreamTests
 public class EditorTests
 {
     [Fact]
-    public async Task B3_OpsGoToTheEditorAndResultsBack_NewerEditorReplacesOlder()
+    public async Task OpsGoToTheEditorAndResultsBack_NewerEditorReplacesOlder()
     {
         using var h = await Harness.Connected();
         using var unread = await Editor.Connect(h.Config.LocalPort, reads: false);
@@ -95,7 +95,7 @@ public class EditorTests
     }
 
     [Fact]
-    public async Task B4_EditorOffline_FileOpsFromDisk_OtherOpsHeldAndFlushedInOrder()
+    public async Task EditorOffline_FileOpsFromDisk_OtherOpsHeldAndFlushedInOrder()
     {
         using var h = await Harness.Connected();
         h.Write("Assets/A.cs", "one\ntwo\n");
@@ -117,7 +117,7 @@ public class EditorTests
     }
 
     [Fact]
-    public async Task B5_SilentEditor_FileOpFallsBackToDiskAfterTimeout()
+    public async Task SilentEditor_FileOpFallsBackToDiskAfterTimeout()
     {
         using var h = await Harness.Connected();
         h.Write("Assets/B.cs", "class B {}");
@@ -131,7 +131,7 @@ public class EditorTests
     }
 
     [Fact]
-    public async Task B6_ScriptUpdateWritesDiskAndNudgesTheEditor()
+    public async Task ScriptUpdateWritesDiskAndNudgesTheEditor()
     {
         using var h = await Harness.Connected();
         h.Write("Assets/C.cs", "int x = 1;\nint y = 2;\n");

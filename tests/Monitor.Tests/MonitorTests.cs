@@ -7,7 +7,7 @@ public class MonitorTests
     static double? Num(JsonNode? n) => n?.GetValue<double>();
 
     [Fact]
-    public void C1_PrintsOneStateLineWithMediaHardwareAndBattery()
+    public void PrintsOneStateLineWithMediaHardwareAndBattery()
     {
         using var run = new MonitorRun();
         run.Chip("hwmon0", "coretemp", ("temp1_input", "45000"));
